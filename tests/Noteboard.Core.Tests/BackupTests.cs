@@ -50,7 +50,7 @@ public sealed class BackupTests
     public void CreateBackup_packs_every_workspace_file_but_no_earlier_backup()
     {
         using var folder = new TempFolder();
-        var (store, index, backups) = NewWorkspace(folder);
+        var (_, index, backups) = NewWorkspace(folder);
         var files = Directory.GetFiles(folder.Data, "*", SearchOption.AllDirectories)
             .Select(file => Path.GetRelativePath(folder.Data, file).Replace('\\', '/'));
 
