@@ -112,7 +112,10 @@ public sealed class SearchService
 
     private static string BuildSnippet(string text, int matchIndex, int matchLength)
     {
-        // Runs of whitespace are collapsed to single spaces before the window is cut.
+        // Runs of whitespace are collapsed to single spaces before the window is cut, and the match
+        // index is moved to the same place in the collapsed text.
+        string before = string.Join(" ", text[..matchIndex].Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
+        matchIndex = before.Length + (before.Length > 0 && char.IsWhiteSpace(text[matchIndex - 1]) ? 1 : 0);
         text = string.Join(" ", text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
         if (text.Length <= 100)
         {

@@ -73,6 +73,8 @@ public sealed class SearchTests
         todo.Marker = "待办";
         todo.IsCompleted = true;
         var done = Add(store, section, new PageModel { Title = "任务", Items = [todo] });
+        var indented = new string('x', 40) + new string('\n', 150) + "        hidden " + new string('y', 150);
+        Add(store, section, new PageModel { Title = "缩进", Items = [CanvasItemModel.CreateText(0, 0, indented)] });
         var search = new SearchService(store);
 
         var limited = search.Search(index, "needle", maximumResults: 2);
@@ -83,5 +85,6 @@ public sealed class SearchTests
         Assert.EndsWith("…", snippet);
         Assert.Contains("needle", snippet);
         Assert.Equal(done.Id, Assert.Single(search.Search(index, "完成")).PageId);
+        Assert.Contains("hidden", Assert.Single(search.Search(index, "hidden")).Snippet);
     }
 }
