@@ -85,7 +85,7 @@ public sealed class PageExportService
         // Files are collected in a sibling temporary folder and moved into place in one step. The
         // destination therefore either appears complete or does not appear at all.
         var temporaryRoot = Path.Combine(parent.FullName, $".noteboard-attachments.tmp-{Guid.NewGuid():N}");
-        var csv = new StringBuilder("文件名\t字节数\tSHA-256\t原工作区相对路径\n");
+        var checksumList = new StringBuilder("文件名\t字节数\tSHA-256\t原工作区相对路径\n");
         // Names are compared case-insensitively, so "a.png" and "A.png" count as a clash and the
         // second becomes "A-2.png".
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -113,14 +113,14 @@ public sealed class PageExportService
                 {
                     var hash = Convert.ToHexString(Hashing.Sha256(stream)).ToLowerInvariant();
                     var length = new FileInfo(target).Length;
-                    csv.AppendLine($"{safeName}\t{length}\t{hash}\t{item.AssetPath}");
+                    checksumList.AppendLine($"{safeName}\t{length}\t{hash}\t{item.AssetPath}");
                     count++;
                     bytes += length;
                 }
             }
             // The checksum list is written last and sits inside the folder. It lists every file
             // copied before it.
-            File.WriteAllText(Path.Combine(temporaryRoot, "附件校验清单.tsv"), csv.ToString(),
+            File.WriteAllText(Path.Combine(temporaryRoot, "附件校验清单.tsv"), checksumList.ToString(),
                 new UTF8Encoding(false));
             Directory.Move(temporaryRoot, destinationRoot);
         }

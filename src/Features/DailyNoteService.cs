@@ -43,11 +43,11 @@ public sealed class DailyNoteService
 
         // One section per month, e.g. 2024-03-07 goes under "2024年03月".
         var sectionName = $"{date:yyyy年MM月}";
-        var section2 = dailyNotebook.Sections.FirstOrDefault(section => string.Equals(section.Name, sectionName, StringComparison.Ordinal));
-        if (section2 is null)
+        var monthSection = dailyNotebook.Sections.FirstOrDefault(section => string.Equals(section.Name, sectionName, StringComparison.Ordinal));
+        if (monthSection is null)
         {
-            section2 = new SectionModel { Name = sectionName };
-            dailyNotebook.Sections.Insert(0, section2);
+            monthSection = new SectionModel { Name = sectionName };
+            dailyNotebook.Sections.Insert(0, monthSection);
         }
 
         var page = new PageModel
@@ -71,8 +71,8 @@ public sealed class DailyNoteService
 
         var metadata = new PageMetadata(page);
         // Newest page goes first in its section; metadata is added before the page is saved.
-        section2.Pages.Insert(0, metadata);
+        monthSection.Pages.Insert(0, metadata);
         _store.SavePage(page);
-        return new DailyNoteResult(metadata, dailyNotebook, section2, true);
+        return new DailyNoteResult(metadata, dailyNotebook, monthSection, true);
     }
 }
