@@ -10,12 +10,10 @@ namespace Noteboard.Core.Export;
 
 public sealed class PageExportService
 {
-    private readonly AppDataPaths _paths;
     private readonly AssetStore _assets;
 
     public PageExportService(AppDataPaths paths)
     {
-        _paths = paths;
         _assets = new AssetStore(paths);
     }
 
@@ -210,7 +208,7 @@ public sealed class PageExportService
                             if (merge is not null && (merge.Row != row || merge.Column != column)) continue;
                             // The first row is always rendered as the header row.
                             var tag = row == 0 ? "th" : "td";
-                            var span = merge is { } m ? $" rowspan=\"{m.RowSpan}\" colspan=\"{m.ColumnSpan}\"" : "";
+                            var span = merge is not null ? $" rowspan=\"{merge.RowSpan}\" colspan=\"{merge.ColumnSpan}\"" : "";
                             // Per-cell formats are keyed as "row:column". A missing key leaves
                             // cellFormat null, and the cell then falls back to the item's own
                             // formatting.

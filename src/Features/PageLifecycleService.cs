@@ -70,10 +70,9 @@ public sealed class PageLifecycleService
                 var fallbackPage = section.Pages.ElementAtOrDefault(
                     Math.Min(pageIndex, section.Pages.Count - 1))
                     ?? index.Notebooks
-                        .SelectMany(candidateNotebook => candidateNotebook.Sections
-                        .SelectMany(candidateSection => candidateSection.Pages.Select(candidatePage =>
-                            new PageLocation(candidateNotebook, candidateSection, candidatePage))))
-                        .FirstOrDefault()?.Page
+                        .SelectMany(candidateNotebook => candidateNotebook.Sections)
+                        .SelectMany(candidateSection => candidateSection.Pages)
+                        .FirstOrDefault()
                     ?? throw new InvalidOperationException("删除后没有可打开的页面。");
 
                 // Looked up again because the fallback may come from another notebook or section,

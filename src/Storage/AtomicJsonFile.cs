@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Security.Cryptography;
 
 namespace Noteboard.Core.Storage;

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Noteboard.Core.Models;
 
 namespace Noteboard.Core.Storage;
 
