@@ -237,7 +237,7 @@ public sealed class BackupService(AppDataPaths paths)
         // An empty segment covers doubled slashes and trailing slashes, such as directory entries.
         // For example, "pages/../x" and "a//b" both throw.
         if (string.IsNullOrWhiteSpace(value) || value.StartsWith('/') || value.Contains(':') ||
-            value.Split('/').Any(segment => segment is ""or"."or".."))
+            value.Split('/').Any(segment => segment is "" or "." or ".."))
             throw new InvalidDataException("备份包含不安全路径：" + value);
         return value;
     }

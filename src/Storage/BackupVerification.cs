@@ -1,6 +1,9 @@
 namespace Noteboard.Core.Storage;
 
-/// <summary>契约一块附件的 contract fixture 校验结果。</summary>
+/// <summary>
+/// Outcome of checking one backup package against its manifest; ArchiveSha256 is the SHA-256 of the
+/// whole archive.
+/// </summary>
 public sealed record BackupVerification(
     string Path,
     bool IsValid,
